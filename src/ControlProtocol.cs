@@ -193,6 +193,18 @@ public class StatusEvent : ControlMessage
 }
 
 /// <summary>
+/// {"type":"power","action":"on"}  — radio power: "on" | "off" | "status"
+/// </summary>
+public class PowerCommand : ControlMessage
+{
+    [JsonPropertyName("type")]
+    public override string Type => "power";
+
+    [JsonPropertyName("action")]
+    public string Action { get; set; } = "status";
+}
+
+/// <summary>
 /// {"type":"txpower","watts":50}  — set TX output power in watts
 /// </summary>
 public class TxPowerCommand : ControlMessage
@@ -434,6 +446,22 @@ public class GetSettingsCommand : ControlMessage
 }
 
 /// <summary>
+/// {"type":"set_setting","id":"004","value":"1"}  — write one radio menu setting
+/// </summary>
+public class SetSettingCommand : ControlMessage
+{
+    [JsonPropertyName("type")]
+    public override string Type => "set_setting";
+
+    /// <summary>Menu number, e.g. "004"</summary>
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = "";
+
+    [JsonPropertyName("value")]
+    public string Value { get; set; } = "";
+}
+
+/// <summary>
 /// {"type":"restart"}  — restart the host process
 /// </summary>
 public class RestartCommand : ControlMessage
@@ -459,6 +487,50 @@ public class SettingsSnapshotEvent : ControlMessage
 }
 
 /// <summary>
+/// One menu of a settings snapshot, with the value the radio answered.
+/// </summary>
+public class RadioSettingDescriptor
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = "";
+
+    [JsonPropertyName("label")]
+    public string Label { get; set; } = "";
+
+    [JsonPropertyName("group")]
+    public string Group { get; set; } = "";
+
+    [JsonPropertyName("value")]
+    public string Value { get; set; } = "";
+
+    /// <summary>"raw" | "enum"</summary>
+    [JsonPropertyName("kind")]
+    public string Kind { get; set; } = "";
+
+    [JsonPropertyName("options")]
+    public List<string>? Options { get; set; }
+
+    [JsonPropertyName("hint")]
+    public string? Hint { get; set; }
+
+    [JsonPropertyName("min")]
+    public int? Min { get; set; }
+
+    [JsonPropertyName("max")]
+    public int? Max { get; set; }
+
+    [JsonPropertyName("step")]
+    public int? Step { get; set; }
+
+    [JsonPropertyName("read_only")]
+    public bool ReadOnly { get; set; }
+
+    /// <summary>True when the radio did not answer this menu.</summary>
+    [JsonPropertyName("error")]
+    public bool Error { get; set; }
+}
+
+/// <summary>
 /// {"type":"memories","presets":[...]}  — preset frequency list
 /// </summary>
 public class MemoriesEvent : ControlMessage
@@ -471,6 +543,36 @@ public class MemoriesEvent : ControlMessage
     /// </summary>
     [JsonPropertyName("presets")]
     public List<MemoryPreset> Presets { get; set; } = new();
+}
+
+/// <summary>
+/// {"channel":1,"tag":"CALLING","hz":145500000,"mode":"FM"}  — one memory channel
+/// </summary>
+public class MemoryPreset
+{
+    [JsonPropertyName("channel")]
+    public int Channel { get; set; }
+
+    [JsonPropertyName("tag")]
+    public string Tag { get; set; } = "";
+
+    [JsonPropertyName("hz")]
+    public long Hz { get; set; }
+
+    [JsonPropertyName("mode")]
+    public string Mode { get; set; } = "";
+}
+
+/// <summary>
+/// {"type":"error","message":"..."}  — error shown to the user
+/// </summary>
+public class ErrorEvent : ControlMessage
+{
+    [JsonPropertyName("type")]
+    public override string Type => "error";
+
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = "";
 }
 
 // ---------------------------------------------------------------------------

@@ -74,7 +74,7 @@ public sealed class NetworkServer : IDisposable
                 _tcpClient = client;
                 client.NoDelay = true;
                 _tcpStream = client.GetStream();
-                _tcpWriter = new StreamWriter(_tcpStream, Encoding.UTF8) { AutoFlush = true };
+                _tcpWriter = new StreamWriter(_tcpStream, new UTF8Encoding(false)) { AutoFlush = true };
 
                 OnClientConnected?.Invoke(true);
 

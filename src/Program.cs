@@ -59,8 +59,8 @@ class Program
 
         (portName, baudRate) = resolved.Value;
 
-        var audioIn = AudioEngine.FindDeviceIndex(audioName, isInput: true);
-        var audioOut = AudioEngine.FindDeviceIndex(audioName, isInput: false);
+        var audioIn = AudioEngine.FindDeviceIndex(audioName, capture: true);
+        var audioOut = AudioEngine.FindDeviceIndex(audioName, capture: false);
 
         if (audioIn < 0 || audioOut < 0)
         {
@@ -153,7 +153,7 @@ class Program
                     else if (pwr.Action == "off") radio.PowerOff();
                     break;
                 case TxPowerCommand tx:
-                    radio.SetTxPower(tx.Watts);
+                    radio.SetTxPower(tx.Watts, lastFreq);
                     break;
                 case NbCommand nb:
                     radio.SetNoiseBlanker(nb.On);
@@ -398,7 +398,7 @@ class Program
         if (forceAutoDetect)
         {
             Console.WriteLine("[Startup] --auto-detect requested");
-            var det = SerialPortDetector.Detect(preferredBaudRate: settings.LastBaudRate);
+            var det = SerialPortDetector.Detect(preferredBaud: settings.LastBaudRate);
             return det is null ? null : (det.PortName, det.BaudRate);
         }
 
@@ -418,7 +418,7 @@ class Program
             Console.WriteLine("[Startup] No saved COM port — running auto-detect.");
         }
 
-        var detected = SerialPortDetector.Detect(preferredBaudRate: settings.LastBaudRate);
+        var detected = SerialPortDetector.Detect(preferredBaud: settings.LastBaudRate);
         return detected is null ? null : (detected.PortName, detected.BaudRate);
     }
 }
