@@ -2,7 +2,6 @@
 // (default /tmp/ft991a) and logs what it received and answered, until it is ended.
 using RadioStandIn;
 
-using var radio = new StandInRadio(args.Length > 0 ? args[0] : "/tmp/ft991a") { OnLog = Console.WriteLine };
-AppDomain.CurrentDomain.ProcessExit += (_, _) => radio.Dispose();
+var radio = new StandInRadio(args.Length > 0 ? args[0] : "/tmp/ft991a") { OnLog = Console.WriteLine };
 Console.WriteLine($"[FT-991A stand-in] CAT port at {radio.Path}");
 Thread.Sleep(Timeout.Infinite);

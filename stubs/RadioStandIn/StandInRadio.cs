@@ -32,6 +32,7 @@ public sealed class StandInRadio : IDisposable
     private readonly List<string> _log = [];
     private readonly (Regex Pattern, Func<string, string?> Answer)[] _commands;
     private readonly Thread _thread;
+    private const int OpenFlags = 0x80102; // O_RDWR | O_NOCTTY | O_CLOEXEC: the host started by a test must not inherit them
     private int _master = -1, _slave = -1;
     private volatile bool _running = true;
 
@@ -150,11 +151,11 @@ public sealed class StandInRadio : IDisposable
 
     private void Open()
     {
-        _master = posix_openpt(0x102 /* O_RDWR | O_NOCTTY */);
+        _master = posix_openpt(OpenFlags);
         if (_master < 0 || grantpt(_master) != 0 || unlockpt(_master) != 0)
             throw new IOException("Could not open a pseudo-terminal");
         var slavePath = Marshal.PtrToStringAnsi(ptsname(_master))!;
-        _slave = open(slavePath, 0x102);
+        _slave = open(slavePath, OpenFlags);
         var termios = new byte[256];
         tcgetattr(_slave, termios);
         cfmakeraw(termios);
