@@ -23,6 +23,7 @@ public class Rig : IDisposable
     public readonly int Udp = FreePort(new UdpClient(0).Client);
     public readonly StandInRadio Radio;
     private readonly StringBuilder _output = new();
+    private readonly List<Process> _hosts = [];
 
     public Rig()
     {
@@ -57,19 +58,23 @@ public class Rig : IDisposable
         process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
         process.Start();
         process.BeginOutputReadLine();
+        _hosts.Add(process);
         return process;
     }
 
     /// <summary>Runs the host to its end and returns what it printed.</summary>
     public string Run(params string[] args)
     {
-        using var process = Start(args);
+        var process = Start(args);
         Assert.True(process.WaitForExit(30_000), "host did not exit");
         process.WaitForExit();
         return Output;
     }
 
     public Client Connect() => new(Tcp);
+
+    /// <summary>Waits until the host has printed the text: its output is read in the background.</summary>
+    public void Printed(string text) => Until(() => Output.Contains(text), text);
 
     public static void Until(Func<bool> condition, string what, int ms = 10_000)
     {
@@ -93,6 +98,7 @@ public class Rig : IDisposable
             }
             catch (Exception) { /* not a process, or already gone */ }
         }
+        _hosts.ForEach(host => host.Dispose());
         Radio.Dispose();
         Directory.Delete(Dir, true);
     }

@@ -43,8 +43,8 @@ public class StartupTests
         rig.Start();
         using var client = rig.Connect();
         client.Next("status");
-        Assert.Contains("[Startup] Last-known port responded.", rig.Output);
-        Assert.Contains($"COM port:  {rig.Radio.Path} @ 9600", rig.Output);
+        rig.Printed("[Startup] Last-known port responded.");
+        rig.Printed($"COM port:  {rig.Radio.Path} @ 9600");
         Assert.Contains("< ID;  > ID0670;", rig.Radio.Log);
     }
 
@@ -112,7 +112,7 @@ public class StartupTests
             try { using var client = rig.Connect(); client.Next("status"); return true; }
             catch (Exception) { return false; }
         }, "the restarted host", 30_000);
-        Assert.Contains("Restarting...", rig.Output);
+        rig.Printed("Restarting...");
     }
 
     [Fact]
@@ -128,6 +128,6 @@ public class StartupTests
         kill(host.Id, 2);
         Assert.True(host.WaitForExit(15_000));
         Assert.Equal(0, host.ExitCode);
-        Assert.Contains("Shutting down...", rig.Output);
+        rig.Printed("Shutting down...");
     }
 }
