@@ -118,7 +118,7 @@ public sealed class Client : IDisposable
             catch (SocketException) { return false; }
         }, "the host to listen", 30_000);
         _tcp.ReceiveTimeout = 10_000;
-        _reader = new StreamReader(_tcp.GetStream());
+        _reader = new StreamReader(_tcp.GetStream(), new UTF8Encoding(false), detectEncodingFromByteOrderMarks: false);
     }
 
     public string? ReadLine() => _reader.ReadLine();
