@@ -78,7 +78,7 @@ public sealed class WaveOutEvent : IDisposable
 
     public void Play()
     {
-        var provider = _provider ?? throw new InvalidOperationException("Must call Init first");
+        var provider = _provider!;
         var path = Environment.GetEnvironmentVariable("HAMPAL_AUDIO_OUT");
         var output = string.IsNullOrEmpty(path) ? null : new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
         var buffer = new byte[provider.WaveFormat.AverageBytesPerSecond * DesiredLatency / 1000];

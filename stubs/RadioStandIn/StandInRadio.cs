@@ -108,7 +108,7 @@ public sealed class StandInRadio : IDisposable
         return null;
     }
 
-    public string? Handle(string command)
+    private string? Handle(string command)
     {
         foreach (var (pattern, answer) in _commands)
         {

@@ -45,6 +45,12 @@ public class Rig : IDisposable
         }
     }
 
+    public void SaveSettings(string port)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile)!);
+        File.WriteAllText(SettingsFile, $"{{\"last_com_port\":\"{port}\"}}");
+    }
+
     public Process Start(params string[] args)
     {
         var info = new ProcessStartInfo(Path.Combine(HostDir, "HamPalHost")) { RedirectStandardOutput = true };

@@ -120,7 +120,7 @@ public class SessionTests(SessionHost rig) : IClassFixture<SessionHost>
         Check(client, """{"type":"txpower","watts":150}""", () => rig.Radio.Power == 100);
         client.Send("""{"type":"freq","vfo":"A","hz":145000000}""");
         client.Next("status", s => s.GetProperty("freq_a").GetInt64() == 145_000_000);
-        client.Next("status");
+        client.Next("status"); // a poll's: the one on connect may have read 145 MHz too
         Check(client, """{"type":"txpower","watts":100}""", () => rig.Radio.Log.Contains("< PC050;"));
         Assert.DoesNotContain("< PC100;", rig.Radio.Log.SkipWhile(l => l != "< FA145000000;"));
     }

@@ -52,8 +52,7 @@ public class StartupTests
     public void Silent_saved_port_and_nothing_found_prints_the_error_and_usage()
     {
         using var rig = new Rig();
-        Directory.CreateDirectory(Path.GetDirectoryName(rig.SettingsFile)!);
-        File.WriteAllText(rig.SettingsFile, $"{{\"last_com_port\":\"{rig.Dir}/gone\"}}");
+        rig.SaveSettings($"{rig.Dir}/gone");
         var output = rig.Run();
         Assert.Contains("[Startup] Last-known port did not respond", output);
         Assert.Contains("[Error] Could not connect to an FT-991A.", output);
@@ -64,8 +63,7 @@ public class StartupTests
     public void Auto_detect_passes_over_the_saved_port()
     {
         using var rig = new Rig();
-        Directory.CreateDirectory(Path.GetDirectoryName(rig.SettingsFile)!);
-        File.WriteAllText(rig.SettingsFile, $"{{\"last_com_port\":\"{rig.Radio.Path}\"}}");
+        rig.SaveSettings(rig.Radio.Path);
         var output = rig.Run("--auto-detect");
         Assert.Contains("[Startup] --auto-detect requested", output);
         Assert.DoesNotContain("Last-known", output);
