@@ -121,7 +121,7 @@ public sealed class StandInRadio : IDisposable
 
     private void Serve()
     {
-        var pending = new StringBuilder();
+        var pending = "";
         var buffer = new byte[256];
         while (_running)
         {
@@ -129,11 +129,11 @@ public sealed class StandInRadio : IDisposable
             if (poll(ref fds, 1, 100) <= 0) continue;
             var n = read(_master, buffer, buffer.Length);
             if (n <= 0) continue;
-            pending.Append(Encoding.ASCII.GetString(buffer, 0, (int)n));
-            for (int end; (end = pending.ToString().IndexOf(';')) >= 0; )
+            pending += Encoding.ASCII.GetString(buffer, 0, (int)n);
+            for (int end; (end = pending.IndexOf(';')) >= 0; )
             {
-                var command = pending.ToString(0, end);
-                pending.Remove(0, end + 1);
+                var command = pending[..end];
+                pending = pending[(end + 1)..];
                 string? reply;
                 lock (this) reply = Handle(command);
                 Record($"< {command};" + (reply == null ? "" : $"  > {reply};"));
@@ -176,7 +176,7 @@ public sealed class StandInRadio : IDisposable
     public void Dispose()
     {
         _running = false;
-        if (Thread.CurrentThread != _thread) _thread.Join();
+        _thread.Join();
         close(_slave);
         close(_master);
         File.Delete(Path);
@@ -189,7 +189,7 @@ public sealed class StandInRadio : IDisposable
         public short Events, Revents;
     }
 
-    [DllImport("libc", SetLastError = true)] private static extern int posix_openpt(int flags);
+    [DllImport("libc")] private static extern int posix_openpt(int flags);
     [DllImport("libc")] private static extern int grantpt(int fd);
     [DllImport("libc")] private static extern int unlockpt(int fd);
     [DllImport("libc")] private static extern IntPtr ptsname(int fd);
