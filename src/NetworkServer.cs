@@ -69,7 +69,15 @@ public sealed class NetworkServer : IDisposable
                     }
                     catch { }
                 }
+                var replacing = _tcpClient != null;
                 DisconnectClient();
+                if (replacing)
+                {
+                    // Reported here, before the new client, so its end can't undo what the new one starts.
+                    // A radio that no longer answers must not keep the new client out.
+                    try { OnClientConnected?.Invoke(false); }
+                    catch { }
+                }
 
                 _tcpClient = client;
                 client.NoDelay = true;
@@ -116,7 +124,9 @@ public sealed class NetworkServer : IDisposable
         finally
         {
             Console.WriteLine("[Net] Client disconnected");
-            OnClientConnected?.Invoke(false);
+            // A replaced client was reported gone when the new one was accepted.
+            if (ct.IsCancellationRequested || Interlocked.CompareExchange(ref _tcpClient, null, client) == client)
+                OnClientConnected?.Invoke(false);
         }
     }
 
@@ -147,6 +157,8 @@ public sealed class NetworkServer : IDisposable
             try
             {
                 var result = await _udpServer.ReceiveAsync(ct);
+                if (!result.RemoteEndPoint.Address.Equals((_tcpClient?.Client.RemoteEndPoint as IPEndPoint)?.Address))
+                    continue;
                 _remoteAudioEndpoint = result.RemoteEndPoint;
                 OnAudioReceived?.Invoke(result.Buffer, result.Buffer.Length);
             }

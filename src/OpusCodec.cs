@@ -27,7 +27,7 @@ public sealed class OpusCodec : IDisposable
             Buffer.BlockCopy(pcm, offset, shorts, 0, byteCount);
 
             var output = new byte[512];
-            var actual = _encoder.Encode(shorts.AsSpan(0, _frameSize), _frameSize, output, output.Length);
+            var actual = _encoder.Encode(shorts.AsSpan(0, _frameSize * _encoder.NumChannels), _frameSize, output, output.Length);
             if (actual <= 0) return null;
 
             var result = new byte[actual];
@@ -45,12 +45,12 @@ public sealed class OpusCodec : IDisposable
     {
         try
         {
-            var outputShorts = new short[_frameSize];
+            var outputShorts = new short[_frameSize * _decoder.NumChannels];
             var actual = _decoder.Decode(opus.AsSpan(offset, count),
                 outputShorts.AsSpan(), _frameSize, false);
             if (actual <= 0) return null;
 
-            var result = new byte[actual * 2];
+            var result = new byte[actual * 2 * _decoder.NumChannels];
             Buffer.BlockCopy(outputShorts, 0, result, 0, result.Length);
             return result;
         }
@@ -65,12 +65,12 @@ public sealed class OpusCodec : IDisposable
     {
         try
         {
-            var outputShorts = new short[_frameSize];
+            var outputShorts = new short[_frameSize * _decoder.NumChannels];
             var actual = _decoder.Decode(ReadOnlySpan<byte>.Empty,
                 outputShorts.AsSpan(), _frameSize, false);
             if (actual <= 0) return null;
 
-            var result = new byte[actual * 2];
+            var result = new byte[actual * 2 * _decoder.NumChannels];
             Buffer.BlockCopy(outputShorts, 0, result, 0, result.Length);
             return result;
         }

@@ -148,7 +148,8 @@ public sealed class RadioController : IDisposable {
         _dahPressed = dah;
         if ((dit || dah) && _keyerTask == null) {
             _keyerCts = new CancellationTokenSource();
-            _keyerTask = Task.Run(() => KeyerLoop(_keyerCts.Token));
+            var token = _keyerCts.Token;
+            _keyerTask = Task.Run(() => KeyerLoop(token));
         }
     }
 
@@ -189,9 +190,11 @@ public sealed class RadioController : IDisposable {
         }
         finally {
             // Key-up runs even if the loop throws, so the transmitter is never left keyed.
-            // Clearing _keyerTask allows the next paddle press to start a new loop.
+            // Clearing _keyerTask allows the next paddle press to start a new loop; a press that came
+            // while this loop was ending starts it here.
             KeyUp();
             _keyerTask = null;
+            if (_ditPressed || _dahPressed) SetCwPaddle(_ditPressed, _dahPressed);
         }
     }
 

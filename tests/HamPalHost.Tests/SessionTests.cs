@@ -31,7 +31,7 @@ public class SessionTests(SessionHost rig) : IClassFixture<SessionHost>
     {
         using var first = rig.Connect();
         Assert.StartsWith("{\"type\":\"status\"", first.ReadLine());
-        Assert.StartsWith("{\"type\":\"memories\"", first.ReadLine());
+        first.Next("memories");
 
         first.Send("not json");
         first.Send("""{"type":"warp"}""");
@@ -39,10 +39,17 @@ public class SessionTests(SessionHost rig) : IClassFixture<SessionHost>
         rig.Printed("[Net] Bad control message");
         rig.Printed("[Net] Unknown command type: \"warp\"");
 
+        var reads = rig.Radio.Log.Count(l => l.StartsWith("< EX001;"));
+        first.Send("""{"type":"get_settings"}"""); // keeps the first's reader busy until the second has keyed up
+        Rig.Until(() => rig.Radio.Log.Count(l => l.StartsWith("< EX001;")) > reads, "the menus read");
         using var second = rig.Connect();
         Assert.Contains("Another client connected", first.Next("error").GetProperty("message").GetString());
         Assert.Throws<EndOfStreamException>(() => first.Next("never"));
         second.Next("status");
+        Check(second, """{"type":"ptt","on":true}""", () => rig.Radio.Tx);
+        second.Next("settings_snapshot");
+        Thread.Sleep(200);
+        Assert.True(rig.Radio.Tx, "the first's end dropped the second's PTT");
     }
 
     [Fact]
@@ -178,14 +185,14 @@ public class SessionTests(SessionHost rig) : IClassFixture<SessionHost>
     {
         using var client = rig.Connect();
         rig.Radio.Menus["030"] = "05";
-        client.Send("""{"type":"set_setting","id":"030","value":"7"}""");
         client.Send("""{"type":"get_settings"}""");
         var settings = client.Next("settings_snapshot").GetProperty("settings").EnumerateArray().ToList();
-        Assert.Contains("< EX0307;", rig.Radio.Log);
         Assert.Equal(154, settings.Count);
         Assert.All(settings.Take(153), s => Assert.Equal(rig.Radio.Menus[s.GetProperty("id").GetString()!], s.GetProperty("value").GetString()));
         Assert.Equal(["154"], settings.Where(s => s.GetProperty("error").GetBoolean()).Select(s => s.GetProperty("id").GetString()));
         Check(client, """{"type":"set_setting","id":"030","value":"7"}""", () => rig.Radio.Menus["030"] == "07");
+        // a menu whose width was never read is sent as given
+        Check(client, """{"type":"set_setting","id":"154","value":"7"}""", () => rig.Radio.Log.Any(l => l.StartsWith("< EX1547;")));
     }
 
     [Fact]
@@ -201,6 +208,14 @@ public class SessionTests(SessionHost rig) : IClassFixture<SessionHost>
     public void Captured_audio_reaches_the_client_as_Opus()
     {
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        Rig.Until(() => rig.Output.Split("[Net] Client connected").Length == rig.Output.Split("[Net] Client disconnected").Length, "no client");
+        udp.Client.ReceiveTimeout = 500;
+        udp.Send(new byte[4], 4, new IPEndPoint(IPAddress.Loopback, rig.Udp));
+        IPEndPoint? sender = null;
+        Assert.Throws<SocketException>(() => udp.Receive(ref sender)); // only the control client's host gets audio
+
+        using var client = rig.Connect();
+        client.Next("status");
         udp.Client.ReceiveTimeout = 5000;
         udp.Send(new byte[4], 4, new IPEndPoint(IPAddress.Loopback, rig.Udp));
         var decoder = OpusCodecFactory.CreateDecoder(48_000, 1);
@@ -223,6 +238,8 @@ public class SessionTests(SessionHost rig) : IClassFixture<SessionHost>
     [Fact]
     public void Audio_from_the_client_is_played_out()
     {
+        using var client = rig.Connect();
+        client.Next("status");
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         var encoder = OpusCodecFactory.CreateEncoder(48_000, 1, OpusApplication.OPUS_APPLICATION_AUDIO);
         var tone = Tone(600, 480 * 25);
