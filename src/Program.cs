@@ -147,7 +147,7 @@ class Program
                     break;
                 case PowerCommand pwr:
                     // "status" isn't handled here — the poll loop already includes
-                    // ra_on in every StatusEvent, which gives the client all the
+                    // radio_on in every StatusEvent, which gives the client all the
                     // information a status query would.
                     if (pwr.Action == "on") radio.PowerOn();
                     else if (pwr.Action == "off") radio.PowerOff();
@@ -192,8 +192,8 @@ class Program
                     Console.WriteLine($"[CW] Key {(key.Down ? "DOWN" : "UP")}");
                     radio.SetCwKey(key.Down);
                     break;
-                case CwPaddleCommand padde:
-                    radio.SetCwPaddle(padde.Dit, padde.Dah);
+                case CwPaddleCommand paddle:
+                    radio.SetCwPaddle(paddle.Dit, paddle.Dah);
                     break;
                 case CwPitchCommand cp:
                     radio.SetCwPitch(cp.Hz);
