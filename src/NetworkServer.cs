@@ -64,8 +64,7 @@ public sealed class NetworkServer : IDisposable
                         // Best-effort: tell the previous client they've been replaced
                         // before we close. If they're already gone this throws and we
                         // just carry on with the disconnect.
-                        var oldWriter = _tcpWriter;
-                        oldWriter?.WriteLine("{\"type\":\"error\",\"message\":\"Another client connected. You have been disconnected.\"}");
+                        _tcpWriter?.WriteLine("{\"type\":\"error\",\"message\":\"Another client connected. You have been disconnected.\"}");
                     }
                     catch { }
                 }

@@ -406,10 +406,10 @@ class Program
         {
             var baud = settings.LastBaudRate ?? 38400;
             Console.WriteLine($"[Startup] Trying last-known port {settings.LastComPort} @ {baud}...");
-            if (SerialPortDetector.ProbeSpecificPort(settings.LastComPort!, baud))
+            if (SerialPortDetector.ProbeSpecificPort(settings.LastComPort, baud))
             {
                 Console.WriteLine("[Startup] Last-known port responded.");
-                return (settings.LastComPort!, baud);
+                return (settings.LastComPort, baud);
             }
             Console.WriteLine("[Startup] Last-known port did not respond — falling back to auto-detect.");
         }

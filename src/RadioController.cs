@@ -82,8 +82,7 @@ public sealed class RadioController : IDisposable {
         var code = vfo == "B" ? "FB" : "FA";
         // Frequency is zero-padded to nine digits, e.g. 7074000 Hz becomes "FA007074000;". Any
         // other vfo string selects VFO-A.
-        var cmd = $"{code}{hz:D9};";
-        SendCommandNoReply(cmd);
+        SendCommandNoReply($"{code}{hz:D9};");
         Console.WriteLine($"[Radio] Set VFO-{vfo} = {hz} Hz");
     }
 
@@ -439,8 +438,7 @@ public sealed class RadioController : IDisposable {
         var result = new List<MemoryPreset>();
         // FT-991A has 99 memory channels (001..099). Some may be empty.
         for (int i = 1; i <= 99; i++) {
-            var cmd = $"MT{i:D3};";
-            var resp = SendCommand(cmd);
+            var resp = SendCommand($"MT{i:D3};");
             // Response shape: MT<ch3><freq9><clarif+/-4><rxCtcss1><txCtcss1><wideNarrow1><mode1><split1><tagW><tag12>
             // Real response has variable-length tag. Minimum 25 chars for empty channel.
             if (string.IsNullOrEmpty(resp) || resp.StartsWith("?") || resp.Length < 25) continue;
@@ -540,9 +538,7 @@ public sealed class RadioController : IDisposable {
             // One failed menu does not abort the snapshot; it is marked Error and the remaining
             // entries are still read.
             try {
-                var (v, okRead) = ReadExMenu(entry.MenuNumber);
-                value = v;
-                ok = okRead;
+                (value, ok) = ReadExMenu(entry.MenuNumber);
             } catch {
                 ok = false;
             }
