@@ -16,7 +16,7 @@ public sealed class AudioEngine : IDisposable
     {
         // Capture and playback share one format, so received PCM must already be 48 kHz 16-bit
         // mono; nothing here converts it.
-        _format = new WaveFormat(48000, 16, 1); // 48kHz, 16-bit, mono
+        _format = new WaveFormat(AudioProtocol.SampleRate, AudioProtocol.BitsPerSample, AudioProtocol.Channels);
 
         _capture = new WaveInEvent
         {

@@ -9,9 +9,9 @@ public sealed class OpusCodec : IDisposable
     private readonly IOpusDecoder _decoder;
     private readonly int _frameSize;
 
-    public OpusCodec(int sampleRate = 48000, int channels = 1, int bitrate = 16000)
+    public OpusCodec(int sampleRate = AudioProtocol.SampleRate, int channels = AudioProtocol.Channels, int bitrate = 16000)
     {
-        _frameSize = sampleRate * 10 / 1000; // 10ms frames at 48kHz = 480 samples
+        _frameSize = sampleRate * AudioProtocol.FrameMs / 1000; // 10ms frames at 48kHz = 480 samples
 
         _encoder = OpusCodecFactory.CreateEncoder(sampleRate, channels, OpusApplication.OPUS_APPLICATION_AUDIO);
         _encoder.Bitrate = bitrate;
